@@ -339,7 +339,6 @@ namespace chk_globalid_indx
                                         // never granted, this call can itself throw out of
                                         // IndexCheck.
                                         pSchemaLock.ChangeSchemaLock(esriSchemaLock.esriSharedSchemaLock);
-                                        System.Runtime.InteropServices.Marshal.ReleaseComObject(pSchemaLock);
                                     }
                                 }
                                 else

@@ -83,8 +83,7 @@ namespace chk_globalid_indx.Tests
             IndexClass index = UniqueIndex("GDB_42_UUID_OID", GlobalIdThenOid);
             ObjectClassTable parcels = new ObjectClassTable("Parcels", esriDatasetType.esriDTFeatureClass, 42, true, index);
 
-            // The finally block's Marshal.ReleaseComObject needs a real COM object, which the stand-in is not.
-            Assert.Throws<PlatformNotSupportedException>(() => Call("IndexCheck", parcels, "y"));
+            Call("IndexCheck", parcels, "y");
 
             Assert.Equal("Replacing index: GDB_42_UUID_OID in Parcels", console.ToString().Trim());
             Assert.Equal("Replacing index: GDB_42_UUID_OID in Parcels", File.ReadAllText(log).Trim());

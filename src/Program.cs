@@ -75,10 +75,10 @@ namespace chk_globalid_indx
             // Open LogFile Name
             //
             DateTime dtNow = DateTime.Now;
-            // Parts are not zero padded, so 1:02:03 and 10:20:03 give "123" and "10203"; two runs
-            // in the same second share and append to one log.
+            // Hour, minute and second are zero padded so that each time of day gives its own name;
+            // two runs in the same second share and append to one log.
             string strTimestamp = dtNow.Year.ToString() + "_" + dtNow.Month.ToString() + "_" + dtNow.Day.ToString()
-                + "_" + dtNow.Hour.ToString() +dtNow.Minute.ToString()+dtNow.Second.ToString();
+                + "_" + dtNow.Hour.ToString("00") +dtNow.Minute.ToString("00")+dtNow.Second.ToString("00");
             logFileName = System.IO.Path.GetTempPath() + strTimestamp +"_gidx.log";
 
             //

@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -309,7 +308,7 @@ namespace chk_globalid_indx
                                         // confirmed to hold for the whole rebuild; if AddIndex
                                         // then fails, the catch only logs it and the table is left
                                         // without this index.
-                                        pSchemaLock.ChangeSchemaLock(esriSchemaLock.esriExclusiveSchemaLock); // esriSchemaLock.esriExclusiveSchemaLock
+                                        pSchemaLock.ChangeSchemaLock(esriSchemaLock.esriExclusiveSchemaLock);
                                         pTable.DeleteIndex(pIndex);
                                         //
                                         // Recreate Index

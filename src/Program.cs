@@ -142,8 +142,7 @@ namespace chk_globalid_indx
                         // IndexCheck casts the dataset to ITable and IClassEx unconditionally.
                         if(dataset.Type == esriDatasetType.esriDTRelationshipClass )
                         {
-                            ITable  pTableCheck = dataset as ITable ;
-                            if (pTableCheck!=null)
+                            if (dataset is ITable)
                             {
                                 IndexCheck(dataset, replaceindex);
                             }
@@ -166,8 +165,7 @@ namespace chk_globalid_indx
                             {
                                 if (pSubDataset.Type == esriDatasetType.esriDTRelationshipClass)
                                 {
-                                    ITable pTableCheck = pSubDataset as ITable; 
-                                    if (pTableCheck != null)
+                                    if (pSubDataset is ITable)
                                     { 
                                         IndexCheck(pSubDataset, replaceindex);
                                     }
